@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
+using Il2CppInterop.Runtime;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
@@ -128,6 +129,29 @@ internal static partial class HostConfig
     }
 
     // ---------------- Guest side ----------------
+
+    private static void ClientTick(NetworkManager nm)
+    {
+        // First guest frame of this session: listen for the host's settings.
+        if (registeredOn != nm.Pointer)
+        {
+            if (nm.CustomMessagingManager == null) return;
+            handler ??= DelegateSupport.ConvertDelegate<CustomMessagingManager.HandleNamedMessageDelegate>(
+                new Action<ulong, FastBufferReader>(OnReceived));
+            nm.CustomMessagingManager.RegisterNamedMessageHandler(messageName, handler);
+            registeredOn = nm.Pointer;
+            joinedAt = Time.unscaledTime;
+            warnedMissing = false;
+            return;
+        }
+
+        // Nothing in 5 s, a few of the host's 1.5 s rounds: the host's game has no such mod.
+        if (heardFromHost || warnedMissing || Time.unscaledTime - joinedAt < 5f) return;
+        if (!overriding) Begin();
+        warnedMissing = true;
+        foreach (var kv in whenHostLacksMod) Set(kv.Key, kv.Value);
+        Plugin.Log.LogWarning("No settings from the host: its game has no such mod, so fallback values are used while joined.");
+    }
 
     private static void OnReceived(ulong sender, FastBufferReader reader)
     {
