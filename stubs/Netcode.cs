@@ -20,6 +20,9 @@ public class NetworkManager : MonoBehaviour
     private readonly Queue<(string name, byte[] data)> inbox = new();
     private NetworkManager host;
 
+    // The frames that the engine runs are this player's: only its messages come in.
+    static NetworkManager() => Engine.EarlyUpdate += () => Singleton?.Receive();
+
     public NetworkManager() : base(Engine.NewPointer()) { }
 
     /// <summary>This player's.</summary>
@@ -47,7 +50,6 @@ public class NetworkManager : MonoBehaviour
         host = null;
         guests.Clear();
         inbox.Clear();
-        Engine.EarlyUpdate -= Receive;
     }
 
     private void Start(bool server)
@@ -55,7 +57,6 @@ public class NetworkManager : MonoBehaviour
         IsListening = true;
         IsServer = server;
         CustomMessagingManager = new CustomMessagingManager(this);
-        Engine.EarlyUpdate += Receive;
     }
 
     internal void SendToGuests(string name, byte[] data)
@@ -63,7 +64,7 @@ public class NetworkManager : MonoBehaviour
         foreach (var guest in guests) guest.inbox.Enqueue((name, data));
     }
 
-    /// <summary>What has arrived reaches the handler registered under its name, on the next frame.</summary>
+    /// <summary>What has arrived reaches the handler registered under its name.</summary>
     private void Receive()
     {
         while (inbox.TryDequeue(out var message))
