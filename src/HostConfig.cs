@@ -130,6 +130,8 @@ internal static partial class HostConfig
 
     // ---------------- Guest side ----------------
 
+    /// <summary>Listens for the host's settings once a session, and falls back on whenHostLacksMod
+    /// when the host sends none.</summary>
     private static void ClientTick(NetworkManager nm)
     {
         // First guest frame of this session: listen for the host's settings.
@@ -141,7 +143,7 @@ internal static partial class HostConfig
             nm.CustomMessagingManager.RegisterNamedMessageHandler(messageName, handler);
             registeredOn = nm.Pointer;
             joinedAt = Time.unscaledTime;
-            warnedMissing = false;
+            warnedMissing = false;        // each session may find another host without the mod
             return;
         }
 
