@@ -91,13 +91,12 @@ internal static class HostSettings
             var nm = NetworkManager.Singleton;
             if (nm == null || !nm.IsServer || nm.CustomMessagingManager == null) return;
 
-            var inv = CultureInfo.InvariantCulture;
             // The invariant culture matches the guest's parse, giving "1.5" and not "1,5". ';'
             // separates entries, so it becomes ',', which KeepLimitsFor also splits on; null
             // becomes empty.
             var payload = string.Join(";",
                 "Enabled=" + Plugin.Enabled.Value,
-                "LimitMultiplier=" + Plugin.LimitMultiplier.Value.ToString(inv),
+                "LimitMultiplier=" + Plugin.LimitMultiplier.Value.ToString(CultureInfo.InvariantCulture),
                 "KeepLimitsFor=" + (Plugin.KeepLimitsFor.Value ?? "").Replace(";", ","));
 
             // At most two bytes per char are written, and the UTF-8 byte count is never below the
