@@ -90,7 +90,7 @@ internal static partial class HostConfig
                 if (online && nm.IsServer) HostTick(nm);
                 // Leaving the network clears the marker so the next session registers its handler
                 // again.
-                if (!online) registeredOn = IntPtr.Zero;     // new session: register again
+                if (!online) registeredOn = IntPtr.Zero;
                 return;
             }
             ClientTick(nm);
@@ -166,7 +166,7 @@ internal static partial class HostConfig
 
             heardFromHost = true;
             // The host repeats the same payload every 1.5 s, so only a different one is applied.
-            if (payload == lastApplied) return;           // same set as before: nothing to do
+            if (payload == lastApplied) return;
             lastApplied = payload;
 
             int n = 0;
